@@ -305,7 +305,7 @@ namespace MovieUploader
                 if (count > 0)
                 {
                     dbg("Update - retry");
-                    Process.Start("MovieUpload.exe");
+                    Process.Start(Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), "MovieUpload.exe"));
                 }
 
                 // Polls every 300 ms. It leaves once the registry status is no longer uploading or
@@ -335,9 +335,9 @@ namespace MovieUploader
 
             } while (ST_satus == STATUS_UPLOADING && b_cancelFlag == false && count < 2);
 
-            // The final public status is whatever the registry last reported: failed, success, or
-            // the value read when a cancel broke the loop.
-            ST_satus = ST_satus_local;
+            // The final public status is whatever the registry last reported: failed or success.
+            // After a cancel it stays failed, as UploadCancel set it.
+            ST_satus = b_cancelFlag ? STATUS_FAILED : ST_satus_local;
 
             dbg("Update - end ");
         }

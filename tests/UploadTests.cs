@@ -41,15 +41,43 @@ namespace MovieUploader.Tests
         }
 
         [Fact]
-        public void InsertVideo_FileGoneBeforeUpload_FailsAfterRetry()
+        public void InsertVideo_FileGoneBeforeUpload_FailsAfterRetryFromOtherDirectory()
         {
             string path = Path.GetTempFileName();
-            new MovieUploader1().InsertVideo("", "", "", "", "t", "", "", "", false, path);
-            File.Delete(path);
-            WaitWhileUploading();
+            string cwd = Directory.GetCurrentDirectory();
+            Directory.SetCurrentDirectory(Path.GetTempPath());
+            try
+            {
+                new MovieUploader1().InsertVideo("", "", "", "", "t", "", "", "", false, path);
+                File.Delete(path);
+                WaitWhileUploading();
 
-            Assert.Equal(0, MovieUploader1.ST_satus);
-            Assert.Equal("ファイルが見つかりません", MovieUploader1.ST_errorText);
+                Assert.Equal(0, MovieUploader1.ST_satus);
+                Assert.Equal("ファイルが見つかりません", MovieUploader1.ST_errorText);
+            }
+            finally { Directory.SetCurrentDirectory(cwd); }
+        }
+
+        [Fact]
+        public void UploadCancel_LeavesStatusFailed()
+        {
+            string path = Path.GetTempFileName();
+            using (FileStream fs = new FileStream(path, FileMode.Open)) fs.SetLength(5000000);
+            try
+            {
+                MovieUploader1 uploader = new MovieUploader1();
+                uploader.InsertVideo("", "", "", "", "t", "", "", "", false, path);
+                // Progress has begun once it is past 0 and not the 100 an earlier upload left.
+                while ((MovieUploader1.ST_progress == 0 || MovieUploader1.ST_progress == 100) && MovieUploader1.ST_satus == 1) Thread.Sleep(10);
+                Thread.Sleep(250);  // just before the next poll, while the upload program still reports 1
+                uploader.UploadCancel();
+
+                Thread.Sleep(1000);
+                Assert.Equal(0, MovieUploader1.ST_satus);
+                Thread.Sleep(500);
+                Assert.Equal(0, MovieUploader1.ST_satus);
+            }
+            finally { File.Delete(path); }
         }
     }
 }
