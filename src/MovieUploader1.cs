@@ -239,6 +239,7 @@ namespace MovieUploader
                 catch (Exception ex)
                 {
                     dbg("Exception! (InsertVideo) " + ex);
+                    ST_errorText = ex.Message;
                 }
             }
             dbg("InsertVideo -end " + ST_satus);
@@ -305,6 +306,10 @@ namespace MovieUploader
                 if (count > 0)
                 {
                     dbg("Update - retry");
+                    /* 前回の失敗ステータスが残っていると再起動を待たずに終わるため、送信中に戻す */
+                    RegistryKey regKey = Registry.CurrentUser.CreateSubKey(REGKEY);
+                    regKey.SetValue("status", (int)STATUS_UPLOADING);
+                    regKey.Close();
                     Process.Start(Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), "MovieUpload.exe"));
                 }
 
