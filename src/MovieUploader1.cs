@@ -148,7 +148,7 @@ namespace MovieUploader
         {
             // This sets both statuses to failed at once. The polling thread notices the flag
             // within about 300 ms and stops.
-            ST_satus = 0;
+            ST_satus = STATUS_FAILED;
             ST_satus_local = STATUS_FAILED;
             setCancelFlag(true);    /* 中止要求フラグを設定 */
             return true;
