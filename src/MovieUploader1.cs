@@ -183,7 +183,7 @@ namespace MovieUploader
             ST_satus = STATUS_FAILED;
             ST_errorText = "";
 
-            string path = filePass.ToString().Trim();
+            string path = filePass.Trim();
             if (File.Exists(path))
             {
                 //サイズチェック
@@ -258,11 +258,11 @@ namespace MovieUploader
                 RegistryKey regKey = Registry.CurrentUser.OpenSubKey(REGKEY);
                 if (regKey != null)
                 {
-                    // The upload program stores these as DWORDs, so each is unboxed to int before
-                    // narrowing. A missing value unboxes null and throws, which the catch absorbs,
-                    // leaving the previous status and progress in place.
+                    // The upload program stores these as DWORDs, so each is unboxed to int, and the
+                    // status is then narrowed to short. A missing value unboxes null and throws,
+                    // which the catch absorbs, leaving the previous status and progress in place.
                     ST_satus_local = (short)(int)regKey.GetValue("status");
-                    ST_progress = (short)(int)regKey.GetValue("progress");
+                    ST_progress = (int)regKey.GetValue("progress");
                     ST_errorText = (string)regKey.GetValue("errormsg");
                     regKey.Close();
                 }
