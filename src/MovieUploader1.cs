@@ -40,7 +40,7 @@ namespace MovieUploader
             private string errorText;
             private int progress;
 
-            internal int STATUS
+            internal int Progress
             {
                 set { this.progress = value; }
                 get { return progress; }
